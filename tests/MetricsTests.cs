@@ -130,7 +130,7 @@ public class MetricsTests
     }
 
     [Fact]
-    public void Describe_GivesEachControlKindItsRole_TextOnlyForButtonsLinksAndTabs()
+    public void Describe_GivesEachControlKindItsRole_TextOnlyForButtonsAndLinks()
     {
         Session.Ui(() =>
         {
