@@ -22,7 +22,7 @@ internal static class FormsCapture
     private static FormsPlatform? platform;
     /// <summary>
     /// Holds every open form until its FormClosed runs, so each form is reported as opened only
-    /// once.
+    /// once. Locked on each use, as a form shown on another UI thread is removed on that thread.
     /// </summary>
     private static readonly HashSet<Form> tracked = [];
 
@@ -56,7 +56,9 @@ internal static class FormsCapture
         // it is enumerated.
         foreach (var f in Application.OpenForms.Cast<Form>().ToArray())
         {
-            if (f.Visible && !f.IsDisposed && !tracked.Contains(f)) Track(f);
+            bool seen;
+            lock (tracked) seen = tracked.Contains(f);
+            if (f.Visible && !f.IsDisposed && !seen) Track(f);
         }
         // Re-run on every idle so a thread exception handler the host adds after setup is still
         // chained.
@@ -70,13 +72,13 @@ internal static class FormsCapture
         if (client == null) return;
         var c = client;
         // Added before the events are hooked so a re-entrant Idle does not track the form twice.
-        tracked.Add(f);
+        lock (tracked) tracked.Add(f);
         f.Activated += (_, _) => { platform?.Read(f); c.WindowFocused(f, Id(f)); };
         f.Deactivate += (_, _) => c.WindowBlurred(f, Id(f));
         // Only the active form updates the sizes, so a resize in a background form does not
         // replace the viewport of the one in use.
         f.Resize += (_, _) => { if (Form.ActiveForm == f) platform?.Read(f); };
-        f.FormClosed += (_, _) => { tracked.Remove(f); c.WindowClosed(f, Id(f)); };
+        f.FormClosed += (_, _) => { lock (tracked) tracked.Remove(f); c.WindowClosed(f, Id(f)); };
 
         platform?.Read(f);
         c.WindowOpened(f, Id(f), f.Text, f.GetType().Name, f.GetType().FullName);
