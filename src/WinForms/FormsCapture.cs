@@ -111,13 +111,13 @@ internal static class FormsCapture
             ? ((info & 0x80) != 0 ? "touch" : "pen")
             : "mouse";
 
-        ElementInfo? describe;
+        ElementInfo? element;
         Form? form;
         if (control is ToolStrip strip)
         {
             var item = strip.GetItemAt(strip.PointToClient(screen));
             if (item == null) return;
-            (describe, form) = DescribeItem(item);
+            (element, form) = DescribeItem(item);
         }
         else
         {
@@ -125,11 +125,11 @@ internal static class FormsCapture
             if (target == null) return;
             // A control not yet placed on a form falls back to the active form.
             form = target.Value.Control.FindForm() ?? Form.ActiveForm;
-            describe = form == null ? null : Describe(target.Value.Control, target.Value.Tab, form);
+            element = form == null ? null : Describe(target.Value.Control, target.Value.Tab, form);
         }
-        if (describe == null || form == null) return;
+        if (element == null || form == null) return;
 
-        Report(describe, form, screen, pointer);
+        Report(element, form, screen, pointer);
     }
 
     /// <summary>
@@ -143,12 +143,12 @@ internal static class FormsCapture
         if (client == null || Control.FromChildHandle(hwnd) is not ButtonBase button || !button.Focused) return;
         var form = button.FindForm();
         if (form == null) return;
-        var describe = Describe(button, null, form);
-        if (describe == null) return;
+        var element = Describe(button, null, form);
+        if (element == null) return;
 
         // Keyboard clicks have no pointer position, so the button's centre stands in for it.
         var screen = button.PointToScreen(new System.Drawing.Point(button.Width / 2, button.Height / 2));
-        Report(describe, form, screen, "keyboard");
+        Report(element, form, screen, "keyboard");
     }
 
     private static void Report(ElementInfo info, Form form, System.Drawing.Point screen, string pointer)
