@@ -214,7 +214,7 @@ internal static class FormsCapture
             Label = string.IsNullOrWhiteSpace(named.AccessibleName) ? null : named.AccessibleName,
         };
         // Text is kept only for buttons, links and tabs; text box contents are never copied.
-        if (tab != null || control is ButtonBase or LinkLabel) info.Text = Mnemonic(named.Text);
+        if (tab != null || control is ButtonBase or LinkLabel) info.Text = StripMnemonics(named.Text);
 
         var path = new List<(string, string?)>();
         // Parents are inserted at the front, so the path runs from the outermost container to the
@@ -265,7 +265,7 @@ internal static class FormsCapture
         {
             Type = item.GetType().Name,
             Role = role,
-            Text = Mnemonic(item.Text),
+            Text = StripMnemonics(item.Text),
             Name = string.IsNullOrWhiteSpace(item.Name) ? null : item.Name,
             Label = string.IsNullOrWhiteSpace(item.AccessibleName) ? null : item.AccessibleName,
             Path = path,
@@ -276,7 +276,7 @@ internal static class FormsCapture
     /// Removes WinForms mnemonic ampersands from the text, keeping each
     /// escaped &amp;&amp; as a single &amp;.
     /// </summary>
-    private static string? Mnemonic(string? s) => s?.Replace("&&", "\x01").Replace("&", "").Replace('\x01', '&');
+    private static string? StripMnemonics(string? s) => s?.Replace("&&", "\x01").Replace("&", "").Replace('\x01', '&');
 
     private sealed class ClickFilter : IMessageFilter
     {
